@@ -9,12 +9,15 @@ using System.Net.Http;
 using System.Windows.Threading;
 using System.Windows;
 using Newtonsoft.Json.Linq;
+using System.Runtime.InteropServices;
 
 namespace Welrolio.Runtime.Windows
 {
     /// <summary>
     /// js交互类
     /// </summary>
+    [ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
     public class JavascriptFunctionInterop
     {
         public const string WORK_FILE_EXT = ".sawj";//文件后缀
