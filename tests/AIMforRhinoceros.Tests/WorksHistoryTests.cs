@@ -18,7 +18,8 @@ namespace AIMforRhinoceros.Tests
         {
             BridgePayloadPolicy.ParseWorkJson(json, out var bytes);
             var path = Path.Combine(_directory, ts + JavascriptFunctionInterop.WORK_FILE_EXT);
-            BridgePayloadPolicy.ValidateWorkDirectoryCapacity(_directory, path, bytes, 536870912L, 1000);
+            BridgePayloadPolicy.ValidateWorkDirectoryCapacity(_directory, path, bytes,
+                BridgePayloadPolicy.MaximumWorkDirectoryBytes, BridgePayloadPolicy.MaximumWorkFileCount);
             BridgePayloadPolicy.WriteWorkFileAtomically(path, json);
         }
 

@@ -194,7 +194,7 @@ namespace Welrolio.Runtime.Windows
             }
 
             byte[] imageBytes = Convert.FromBase64String(BridgePayloadPolicy.GetBase64Payload(
-                base64Str.Substring(headerEnd + 1), 33554432L));
+                base64Str.Substring(headerEnd + 1), BridgePayloadPolicy.MaximumImageBytes));
             BridgePayloadPolicy.ValidateImageDimensions(imageBytes, ext);
             string imgPath = string.IsNullOrEmpty(imgName) ? path : System.IO.Path.Combine(path, imgName + "." + ext);
             using (var stream = new System.IO.MemoryStream(imageBytes, writable: false))
@@ -239,8 +239,8 @@ namespace Welrolio.Runtime.Windows
                     ConstAttribute.personalDataDir,
                     filePath,
                     workPayloadBytes,
-                    536870912L,
-                    1000);
+                    BridgePayloadPolicy.MaximumWorkDirectoryBytes,
+                    BridgePayloadPolicy.MaximumWorkFileCount);
                 BridgePayloadPolicy.WriteWorkFileAtomically(filePath, data);
             }
         }

@@ -112,7 +112,7 @@ namespace Welrolio.Runtime.Windows
                     }
                     response.EnsureSuccessStatusCode();
                     long totalBytes = response.Content.Headers.ContentLength.GetValueOrDefault(-1L);
-                    if (totalBytes > 536870912L)
+                    if (totalBytes > BridgePayloadPolicy.MaximumDownloadedModelBytes)
                     {
                         throw new InvalidOperationException("模型文件超过 512 MiB 上限。");
                     }
@@ -126,7 +126,7 @@ namespace Welrolio.Runtime.Windows
                     while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                     {
                         totalBytesRead += bytesRead;
-                        if (totalBytesRead > 536870912L)
+                        if (totalBytesRead > BridgePayloadPolicy.MaximumDownloadedModelBytes)
                         {
                             throw new InvalidOperationException("模型文件超过 512 MiB 上限。");
                         }
@@ -173,7 +173,7 @@ namespace Welrolio.Runtime.Windows
                 }
 
                 WriteBase64ToFile(
-                    BridgePayloadPolicy.GetBase64PayloadSegment(base64String, 134217728L),
+                    BridgePayloadPolicy.GetBase64PayloadSegment(base64String, BridgePayloadPolicy.MaximumBridgeModelBytes),
                     localFilePath);
                 Logger.Log("减面模型已保存！");
                 return Task.FromResult(true);
@@ -232,7 +232,7 @@ namespace Welrolio.Runtime.Windows
             try
             {
                 byte[] pngBytes = Convert.FromBase64String(
-                    BridgePayloadPolicy.GetBase64Payload(base64String, 33554432L));
+                    BridgePayloadPolicy.GetBase64Payload(base64String, BridgePayloadPolicy.MaximumImageBytes));
                 BridgePayloadPolicy.ValidateImageDimensions(pngBytes, "png");
                 File.WriteAllBytes(imgFilePath, pngBytes);
                 _progress = 30;
