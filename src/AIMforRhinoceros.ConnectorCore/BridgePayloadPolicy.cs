@@ -150,13 +150,13 @@ public static class BridgePayloadPolicy
             }
         }
 
-        var sortedIds = new List<string>(works.Values);
+        var sortedFiles = new List<string>(works.Values);
         var skip = checked((page - 1) * pageSize);
         var total = 0;
         var result = new List<JObject>(pageSize);
-        for (var index = sortedIds.Count - 1; index >= 0; index--)
+        for (var index = sortedFiles.Count - 1; index >= 0; index--)
         {
-            if (!TryReadWorkFile(sortedIds[index], out var work)) continue;
+            if (!TryReadWorkFile(sortedFiles[index], out var work)) continue;
             if (total >= skip && result.Count < pageSize) result.Add(work);
             total++;
         }
