@@ -252,10 +252,7 @@ public static class BridgePayloadPolicy
     public static void ValidateImageDimensions(byte[] data)
     {
         if (data == null || data.Length < 2) throw new FormatException("图片数据已截断。");
-        const ulong pngSignature = 0x89504E470D0A1A0AUL; // PNG
-        if (data.Length >= 8 &&
-            data[0] == (byte)(pngSignature >> 56) && data[1] == (byte)((pngSignature >> 48) & 0xFF) &&
-            data[2] == (byte)((pngSignature >> 40) & 0xFF) && data[3] == (byte)((pngSignature >> 32) & 0xFF))
+        if (data.Length >= 8 && data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47) // PNG
         {
             ValidateImageDimensions(data, "png");
             return;
